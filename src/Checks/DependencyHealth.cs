@@ -55,10 +55,10 @@ public static class HealthDependencyRunner
             // cancelled, the exception propagates to the caller.
             return Failed(dependency, "Timed out");
         }
-        catch (Exception)
+        catch (Exception exception) when (exception is not OperationCanceledException)
         {
             // Any other fault is reported instead of thrown, so one broken check cannot fail the
-            // whole run.
+            // whole run; the caller's cancellation is left to propagate.
             return Failed(dependency, "Check failed");
         }
     }
